@@ -1,6 +1,5 @@
 using SqlSugar;
 using System.IO;
-using SyneZo.Core.Helpers;
 using SyneZo.DB.Enums;
 using SyneZo.DB.Interfaces;
 using SyneZo.DB.Models;

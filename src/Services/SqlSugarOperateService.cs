@@ -4,7 +4,6 @@ using SqlSugar;
 using SyneZo.DB.Models;
 using SyneZo.DB.Expand;
 using SyneZo.DB.Enums;
-using SyneZo.Core.Helpers;
 using SyneZo.DB.Interfaces;
 
 namespace SyneZo.DB.Services
@@ -54,7 +53,7 @@ namespace SyneZo.DB.Services
             }
             catch (Exception ex)
             {
-                return new DbResponse<int>(DbResponseCode.InsertFailed, ex, "数据查询异常");
+                return new DbResponse<int>(DbResponseCode.QueryFailed, ex, "数据查询异常");
             }
         }
 
@@ -78,7 +77,7 @@ namespace SyneZo.DB.Services
             }
             catch (Exception ex)
             {
-                return new DbResponse<int>(DbResponseCode.InsertFailed, ex, "数据查询异常");
+                return new DbResponse<int>(DbResponseCode.QueryFailed, ex, "数据查询异常");
             }
         }
 
@@ -196,15 +195,13 @@ namespace SyneZo.DB.Services
                 var productList = await db.Queryable<TestProduct>()
                              .Where(whereExpr.ToExpression())
                              .OrderBy(tp => tp.Id, OrderByType.Desc)
-                             .ToPageListAsync(queryModel.Page, queryModel.Limit, totalCount);
+                             .ToPageListAsync(queryModel.PageIndex, queryModel.PageSize, totalCount);
 
                 QueryDataList<TestProduct> queryDataList = new QueryDataList<TestProduct>
                 {
-                    Message = "查询成功",
-                    Code = 0,
-                    Count = totalCount,
-                    Data = productList
+                    TotalCount = totalCount
                 };
+                queryDataList.AddRange(productList);
 
                 return new DbResponse<QueryDataList<TestProduct>>(queryDataList);
             }

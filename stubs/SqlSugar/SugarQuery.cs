@@ -1,0 +1,207 @@
+// Stand-in for the SqlSugar ORM, written for this project: queries, inserts, updates and deletes,
+// each run as one SQL statement with parameters through Dapper.
+using System.Linq.Expressions;
+using Dapper;
+
+namespace SqlSugar;
+
+/// <summary>一条查询的 FROM、WHERE、ORDER BY 与参数</summary>
+internal sealed class QueryState(SqlSugarClient client, string from)
+{
+    public SqlSugarClient Client { get; } = client;
+    public SqlContext Sql { get; } = new();
+    public string From { get; set; } = from;
+    public List<string> Conditions { get; } = [];
+    public List<string> Orders { get; } = [];
+
+    public string Body => From + SqlContext.WhereClause(Conditions)
+        + (Orders.Count == 0 ? "" : " ORDER BY " + string.Join(", ", Orders));
+
+    public Task<int> CountAsync(string column) =>
+        Client.Connection.ExecuteScalarAsync<int>($"SELECT COUNT({column}) FROM {From}{SqlContext.WhereClause(Conditions)}",
+            Sql.Parameters, Client.Transaction);
+}
+
+public class SugarQuery<T>
+{
+    private readonly QueryState _state;
+    private readonly EntityMap _map = EntityMap.Of(typeof(T));
+
+    internal SugarQuery(SqlSugarClient client) => _state = new QueryState(client, EntityMap.Quote(_map.Table));
+
+    public SugarQuery<T> Where(Expression<Func<T, bool>> predicate)
+    {
+        _state.Conditions.Add(_state.Sql.Translate(predicate.Body));
+        return this;
+    }
+
+    public SugarQuery<T> OrderBy(Expression<Func<T, object>> key, OrderByType type = OrderByType.Asc)
+    {
+        _state.Orders.Add(_state.Sql.Translate(key.Body) + (type == OrderByType.Desc ? " DESC" : " ASC"));
+        return this;
+    }
+
+    public SugarJoinQuery<T, T2> LeftJoin<T2>(Expression<Func<T, T2, bool>> on)
+    {
+        var table = EntityMap.Quote(EntityMap.Of(typeof(T2)).Table);
+        _state.From += $" LEFT JOIN {table} ON {_state.Sql.Translate(on.Body)}";
+        return new SugarJoinQuery<T, T2>(_state);
+    }
+
+    public async Task<T> FirstAsync() => (await ListAsync(" LIMIT 1")).FirstOrDefault()!;
+
+    public Task<T> FirstAsync(Expression<Func<T, bool>> predicate) => Where(predicate).FirstAsync();
+
+    public Task<List<T>> ToListAsync() => ListAsync("");
+
+    public Task<int> CountAsync() => _state.CountAsync("*");
+
+    public async Task<List<T>> ToPageListAsync(int pageIndex, int pageSize, RefAsync<int> totalNumber)
+    {
+        totalNumber.Value = await CountAsync();
+        var limit = _state.Sql.AddParameter(pageSize);
+        var offset = _state.Sql.AddParameter((pageIndex - 1) * pageSize);
+        return await ListAsync($" LIMIT {limit} OFFSET {offset}");
+    }
+
+    private async Task<List<T>> ListAsync(string tail) =>
+        (await _state.Client.Connection.QueryAsync<T>($"SELECT {_map.SelectList} FROM {_state.Body}{tail}",
+            _state.Sql.Parameters, _state.Client.Transaction)).ToList();
+}
+
+/// <summary>两表左连接查询</summary>
+public class SugarJoinQuery<T, T2>
+{
+    private readonly QueryState _state;
+
+    internal SugarJoinQuery(QueryState state) => _state = state;
+
+    public SugarJoinQuery<T, T2> Where(Expression<Func<T, bool>> predicate) => AddCondition(predicate);
+
+    public SugarJoinQuery<T, T2> Where(Expression<Func<T, T2, bool>> predicate) => AddCondition(predicate);
+
+    public SugarSelectQuery<TResult> Select<TResult>(Expression<Func<T, T2, TResult>> column) =>
+        new(_state, _state.Sql.Translate(column.Body));
+
+    private SugarJoinQuery<T, T2> AddCondition(LambdaExpression predicate)
+    {
+        _state.Conditions.Add(_state.Sql.Translate(predicate.Body));
+        return this;
+    }
+}
+
+/// <summary>选出一列的查询；计数时与 SQL 的 COUNT(列) 相同，不计空值</summary>
+public class SugarSelectQuery<TResult>
+{
+    private readonly QueryState _state;
+    private readonly string _column;
+
+    internal SugarSelectQuery(QueryState state, string column)
+    {
+        _state = state;
+        _column = column;
+    }
+
+    public Task<int> CountAsync() => _state.CountAsync(_column);
+}
+
+/// <summary>插入：不写自增列，值为 null 的属性不写（使用列默认值）</summary>
+public class SugarInsert<T> where T : class
+{
+    private readonly SqlSugarClient _client;
+    private readonly List<T> _entities;
+
+    internal SugarInsert(SqlSugarClient client, List<T> entities)
+    {
+        _client = client;
+        _entities = entities;
+    }
+
+    public async Task<int> ExecuteCommandAsync()
+    {
+        var rows = 0;
+        foreach (var entity in _entities)
+        {
+            var (sql, parameters) = Command(entity);
+            rows += await _client.Connection.ExecuteAsync(sql, parameters, _client.Transaction);
+        }
+        return rows;
+    }
+
+    public async Task<int> ExecuteReturnIdentityAsync()
+    {
+        var id = 0;
+        foreach (var entity in _entities)
+        {
+            var (sql, parameters) = Command(entity);
+            await _client.Connection.ExecuteAsync(sql, parameters, _client.Transaction);
+            id = await _client.Connection.ExecuteScalarAsync<int>("SELECT last_insert_rowid()", transaction: _client.Transaction);
+        }
+        return id;
+    }
+
+    private static (string Sql, DynamicParameters Parameters) Command(T entity)
+    {
+        var map = EntityMap.Of(typeof(T));
+        var parameters = new DynamicParameters();
+        var columns = new List<string>();
+        foreach (var column in map.Columns.Where(c => !c.IsIdentity))
+        {
+            var value = column.Property.GetValue(entity);
+            if (value != null)
+            {
+                columns.Add(EntityMap.Quote(column.Name));
+                parameters.Add("@p" + columns.Count, value);
+            }
+        }
+        var values = string.Join(", ", Enumerable.Range(1, columns.Count).Select(i => "@p" + i));
+        return ($"INSERT INTO {EntityMap.Quote(map.Table)} ({string.Join(", ", columns)}) VALUES ({values})", parameters);
+    }
+}
+
+public class SugarUpdate<T>
+{
+    private readonly SqlSugarClient _client;
+    private readonly SqlContext _sql = new();
+    private readonly List<string> _assignments = [];
+    private readonly List<string> _conditions = [];
+
+    internal SugarUpdate(SqlSugarClient client) => _client = client;
+
+    public SugarUpdate<T> SetColumns(Expression<Func<T, bool>> assignment)
+    {
+        _assignments.Add(_sql.Assignment(assignment.Body));
+        return this;
+    }
+
+    public SugarUpdate<T> Where(Expression<Func<T, bool>> predicate)
+    {
+        _conditions.Add(_sql.Translate(predicate.Body));
+        return this;
+    }
+
+    public Task<int> ExecuteCommandAsync() =>
+        _client.Connection.ExecuteAsync(
+            $"UPDATE {EntityMap.Quote(EntityMap.Of(typeof(T)).Table)} SET {string.Join(", ", _assignments)}{SqlContext.WhereClause(_conditions)}",
+            _sql.Parameters, _client.Transaction);
+}
+
+public class SugarDelete<T>
+{
+    private readonly SqlSugarClient _client;
+    private readonly SqlContext _sql = new();
+    private readonly List<string> _conditions = [];
+
+    internal SugarDelete(SqlSugarClient client) => _client = client;
+
+    public SugarDelete<T> Where(Expression<Func<T, bool>> predicate)
+    {
+        _conditions.Add(_sql.Translate(predicate.Body));
+        return this;
+    }
+
+    public Task<int> ExecuteCommandAsync() =>
+        _client.Connection.ExecuteAsync(
+            $"DELETE FROM {EntityMap.Quote(EntityMap.Of(typeof(T)).Table)}{SqlContext.WhereClause(_conditions)}",
+            _sql.Parameters, _client.Transaction);
+}
