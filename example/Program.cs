@@ -47,13 +47,11 @@ foreach (var run in data.ResponseData?.TestDatas ?? [])
     }
 }
 
-var queue = await service.GetUploadQueue();
-Print("上传队列", queue, string.Join(", ", queue.ResponseData?.Select(q => $"产品{q.ProductId}/数据{q.TestDataId}") ?? []));
-if (queue.ResponseData?.Count > 0)
+var queue = await PrintUploadQueue();
+if (queue.Count > 0)
 {
-    Print("标记第一项已上传", await service.AddUploadResult(queue.ResponseData[0]));
-    var rest = await service.GetUploadQueue();
-    Print("上传队列", rest, string.Join(", ", rest.ResponseData?.Select(q => $"产品{q.ProductId}/数据{q.TestDataId}") ?? []));
+    Print("标记第一项已上传", await service.AddUploadResult(queue[0]));
+    await PrintUploadQueue();
 }
 
 var unlockGuid = Guid.NewGuid().ToString();
@@ -62,6 +60,14 @@ Print("同一解锁码再次使用", await service.SetProductTestDataInvalid("SN
 var invalidCount = await service.GetProductTestNormalCount("SN-0002");
 Print("SN-0002 正常测试次数", invalidCount, invalidCount.ResponseData);
 return 0;
+
+async Task<List<UploadQueue>> PrintUploadQueue()
+{
+    var response = await service.GetUploadQueue();
+    var items = response.ResponseData ?? [];
+    Print("上传队列", response, string.Join(", ", items.Select(q => $"产品{q.ProductId}/数据{q.TestDataId}")));
+    return items;
+}
 
 static void Print(string step, DbResponse response, object? data = null)
 {

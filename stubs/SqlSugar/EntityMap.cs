@@ -21,12 +21,8 @@ internal sealed class EntityMap
         Table = type.GetCustomAttribute<SugarTable>()?.TableName ?? type.Name;
         Columns = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(p => p.CanRead && p.CanWrite)
-            .Select(p => new EntityColumn
-            {
-                Property = p,
-                Attribute = p.GetCustomAttribute<SugarColumn>(),
-                Name = p.GetCustomAttribute<SugarColumn>()?.ColumnName ?? p.Name
-            })
+            .Select(p => (Property: p, Attribute: p.GetCustomAttribute<SugarColumn>()))
+            .Select(c => new EntityColumn { Property = c.Property, Attribute = c.Attribute, Name = c.Attribute?.ColumnName ?? c.Property.Name })
             .ToList();
     }
 
@@ -35,7 +31,7 @@ internal sealed class EntityMap
     public List<EntityColumn> Columns { get; }
 
     /// <summary>查询列表：每列以属性名为别名，供 Dapper 映射回类</summary>
-    public string SelectList => string.Join(", ", Columns.Select(c => $"{Qualified(c.Property.Name)} AS {Quote(c.Property.Name)}"));
+    public string SelectList => string.Join(", ", Columns.Select(c => $"{Quote(Table)}.{Quote(c.Name)} AS {Quote(c.Property.Name)}"));
 
     public static EntityMap Of(Type type) => Maps.GetOrAdd(type, t => new EntityMap(t));
 
