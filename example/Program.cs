@@ -13,10 +13,10 @@ IDBOperateService service = new SqlSugarOperateService();
 Print("初始化数据库", await service.InitializeDB(new SQLiteDBService(Path.GetFullPath(args[0]))));
 
 Print("添加测试数据 SN-0001（两次测试）", await service.AddTestData(Product("SN-0001",
-    Run("Pass", "ST-01", "T1001", Detail(1, "电压", "12.1", "V", "Pass"), Detail(2, "电流", "0.52", "A", "Pass")),
-    Run("Fail", "ST-01", "T1002", Detail(1, "电压", "13.9", "V", "Fail"))), 5));
+    Run("Pass", "ST-01", "T1001", Detail(1, "电压", "12.1", "V", "11.5", "12.5", "Pass"), Detail(2, "电流", "0.52", "A", "0.4", "0.6", "Pass")),
+    Run("Fail", "ST-01", "T1002", Detail(1, "电压", "13.9", "V", "11.5", "12.5", "Fail"))), 5));
 Print("添加测试数据 SN-0002（一次测试）", await service.AddTestData(Product("SN-0002",
-    Run("Pass", "ST-02", "T2001", Detail(1, "电压", "12.0", "V", "Pass"))), 5));
+    Run("Pass", "ST-02", "T2001", Detail(1, "电压", "12.0", "V", "11.5", "12.5", "Pass"))), 5));
 
 var count = await service.GetProductTestCount("SN-0001");
 Print("SN-0001 测试次数", count, count.ResponseData);
@@ -86,5 +86,5 @@ static TestDataWithDetails Run(string result, string station, string ticket, par
         Details = [.. details]
     };
 
-static TestDataDetail Detail(int number, string item, string value, string unit, string result) =>
-    new() { TestNumber = number, TestTime = 1, TestItem = item, LowerLimit = "11.5", UpperLimit = "12.5", TestValue = value, ValueUnit = unit, TestResult = result };
+static TestDataDetail Detail(int number, string item, string value, string unit, string lower, string upper, string result) =>
+    new() { TestNumber = number, TestTime = 1, TestItem = item, LowerLimit = lower, UpperLimit = upper, TestValue = value, ValueUnit = unit, TestResult = result };
