@@ -5,7 +5,7 @@ using Dapper;
 
 namespace SqlSugar;
 
-/// <summary>一条查询的 FROM、WHERE、ORDER BY 与参数</summary>
+/// <summary>一条查询、更新或删除的表、WHERE、ORDER BY 与参数</summary>
 internal sealed class QueryState(SqlSugarClient client, string from)
 {
     public SqlSugarClient Client { get; } = client;
@@ -13,6 +13,8 @@ internal sealed class QueryState(SqlSugarClient client, string from)
     public string From { get; set; } = from;
     public List<string> Conditions { get; } = [];
     public List<string> Orders { get; } = [];
+
+    public void Where(LambdaExpression predicate) => Conditions.Add(Sql.Translate(predicate.Body));
 
     public string Body => From + SqlContext.WhereClause(Conditions)
         + (Orders.Count == 0 ? "" : " ORDER BY " + string.Join(", ", Orders));
@@ -31,7 +33,7 @@ public class SugarQuery<T>
 
     public SugarQuery<T> Where(Expression<Func<T, bool>> predicate)
     {
-        _state.Conditions.Add(_state.Sql.Translate(predicate.Body));
+        _state.Where(predicate);
         return this;
     }
 
@@ -85,7 +87,7 @@ public class SugarJoinQuery<T, T2>
 
     private SugarJoinQuery<T, T2> AddCondition(LambdaExpression predicate)
     {
-        _state.Conditions.Add(_state.Sql.Translate(predicate.Body));
+        _state.Where(predicate);
         return this;
     }
 }
@@ -130,14 +132,8 @@ public class SugarInsert<T> where T : class
 
     public async Task<int> ExecuteReturnIdentityAsync()
     {
-        var id = 0;
-        foreach (var entity in _entities)
-        {
-            var (sql, parameters) = Command(entity);
-            await _client.Connection.ExecuteAsync(sql, parameters, _client.Transaction);
-            id = await _client.Connection.ExecuteScalarAsync<int>("SELECT last_insert_rowid()", transaction: _client.Transaction);
-        }
-        return id;
+        await ExecuteCommandAsync();
+        return await _client.Connection.ExecuteScalarAsync<int>("SELECT last_insert_rowid()", transaction: _client.Transaction);
     }
 
     private static (string Sql, DynamicParameters Parameters) Command(T entity)
@@ -161,47 +157,41 @@ public class SugarInsert<T> where T : class
 
 public class SugarUpdate<T>
 {
-    private readonly SqlSugarClient _client;
-    private readonly SqlContext _sql = new();
+    private readonly QueryState _state;
     private readonly List<string> _assignments = [];
-    private readonly List<string> _conditions = [];
 
-    internal SugarUpdate(SqlSugarClient client) => _client = client;
+    internal SugarUpdate(SqlSugarClient client) => _state = new QueryState(client, EntityMap.Quote(EntityMap.Of(typeof(T)).Table));
 
     public SugarUpdate<T> SetColumns(Expression<Func<T, bool>> assignment)
     {
-        _assignments.Add(_sql.Assignment(assignment.Body));
+        _assignments.Add(_state.Sql.Assignment(assignment.Body));
         return this;
     }
 
     public SugarUpdate<T> Where(Expression<Func<T, bool>> predicate)
     {
-        _conditions.Add(_sql.Translate(predicate.Body));
+        _state.Where(predicate);
         return this;
     }
 
     public Task<int> ExecuteCommandAsync() =>
-        _client.Connection.ExecuteAsync(
-            $"UPDATE {EntityMap.Quote(EntityMap.Of(typeof(T)).Table)} SET {string.Join(", ", _assignments)}{SqlContext.WhereClause(_conditions)}",
-            _sql.Parameters, _client.Transaction);
+        _state.Client.Connection.ExecuteAsync(
+            $"UPDATE {_state.From} SET {string.Join(", ", _assignments)}{SqlContext.WhereClause(_state.Conditions)}",
+            _state.Sql.Parameters, _state.Client.Transaction);
 }
 
 public class SugarDelete<T>
 {
-    private readonly SqlSugarClient _client;
-    private readonly SqlContext _sql = new();
-    private readonly List<string> _conditions = [];
+    private readonly QueryState _state;
 
-    internal SugarDelete(SqlSugarClient client) => _client = client;
+    internal SugarDelete(SqlSugarClient client) => _state = new QueryState(client, EntityMap.Quote(EntityMap.Of(typeof(T)).Table));
 
     public SugarDelete<T> Where(Expression<Func<T, bool>> predicate)
     {
-        _conditions.Add(_sql.Translate(predicate.Body));
+        _state.Where(predicate);
         return this;
     }
 
     public Task<int> ExecuteCommandAsync() =>
-        _client.Connection.ExecuteAsync(
-            $"DELETE FROM {EntityMap.Quote(EntityMap.Of(typeof(T)).Table)}{SqlContext.WhereClause(_conditions)}",
-            _sql.Parameters, _client.Transaction);
+        _state.Client.Connection.ExecuteAsync($"DELETE FROM {_state.Body}", _state.Sql.Parameters, _state.Client.Transaction);
 }
