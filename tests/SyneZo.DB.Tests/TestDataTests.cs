@@ -56,7 +56,7 @@ public class TestDataTests : ServiceTestBase
     }
 
     [Fact]
-    public async Task Counts_AllRuns_NormalRuns_AndZeroWithoutRuns()
+    public async Task Counts_AllRuns_NormalRuns_ZeroWithoutRuns_AndQueryFailedWhenTheReadFails()
     {
         await InitAsync();
         await AddAsync(Product("SN-A", Run(), Run()));
@@ -71,6 +71,11 @@ public class TestDataTests : ServiceTestBase
             Assert.Equal(0, (await Service.GetProductTestCount(serialNumber)).ResponseData);
             Assert.Equal(0, (await Service.GetProductTestNormalCount(serialNumber)).ResponseData);
         }
+
+        // 数据库文件丢失后读取失败，两种计数都答 QueryFailed
+        File.Delete(DbPath);
+        Assert.Equal(DbResponseCode.QueryFailed, (await Service.GetProductTestCount("SN-A")).ResponseCode);
+        Assert.Equal(DbResponseCode.QueryFailed, (await Service.GetProductTestNormalCount("SN-A")).ResponseCode);
     }
 
     [Fact]
