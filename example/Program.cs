@@ -10,7 +10,7 @@ if (args.Length != 1)
 }
 
 IDBOperateService service = new SqlSugarOperateService();
-Print("初始化数据库", await service.InitializeDB(new SQLiteDBService(Path.GetFullPath(args[0]))));
+Print("初始化数据库", await service.InitializeDB(new SQLiteDBService(args[0])));
 
 Print("添加测试数据 SN-0001（两次测试）", await service.AddTestData(Product("SN-0001",
     Run("Pass", "ST-01", "T1001", Detail(1, "电压", "12.1", "V", "11.5", "12.5", "Pass"), Detail(2, "电流", "0.52", "A", "0.4", "0.6", "Pass")),

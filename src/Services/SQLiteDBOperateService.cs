@@ -69,9 +69,7 @@ namespace SyneZo.DB.Services
             }
             catch (Exception ex)
             {
-                // A failed query here is reported with the InsertFailed code, even though this
-                // method only reads.
-                return new DbResponse<int>(DbResponseCode.InsertFailed, ex, "数据查询异常");
+                return new DbResponse<int>(DbResponseCode.QueryFailed, ex, "数据查询异常");
             }
         }
 
@@ -84,7 +82,7 @@ namespace SyneZo.DB.Services
             using var conn = await _dBService.GetConnection();
             try
             {
-                if (queryModel.PageSize < 1 || queryModel.PageIndex < 0)
+                if (queryModel.PageSize < 1 || queryModel.PageIndex < 1)
                 {
                     return new(DbResponseCode.InvalidParameter, new Exception("分页参数错误"));
                 }
@@ -93,8 +91,7 @@ namespace SyneZo.DB.Services
                 // null SerialNumber throws here and comes back as QueryFailed.
                 string searchPattern = $"%{queryModel.SerialNumber.Trim()}%";
                 // PageIndex is 1-based here: page 1 gives offset 0, and page 2 with size 20 gives
-                // offset 20. PageIndex 0, which the check above lets through, gives a negative
-                // offset.
+                // offset 20.
                 int offset = queryModel.PageSize * (queryModel.PageIndex - 1);
 
                 // The total is counted with the same pattern as the page, so TotalCount is the

@@ -42,7 +42,7 @@ namespace SyneZo.DB.Services
 
                 // The folder is created up front because SQLite creates a missing database file
                 // but not its parent directories.
-                var dataDirectory = Path.GetDirectoryName(_databaseFilePath);
+                var dataDirectory = Path.GetDirectoryName(Path.GetFullPath(_databaseFilePath));
                 if (!Directory.Exists(dataDirectory))
                 {
                     Directory.CreateDirectory(dataDirectory);

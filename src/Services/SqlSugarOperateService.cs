@@ -40,11 +40,9 @@ namespace SyneZo.DB.Services
             using var db = new SqlSugarClient(_config);
             try
             {
-                // With a left join, a product that has no runs still yields one row with a null
-                // run id. Whether that row is counted depends on how the selected column is
-                // counted.
+                // The inner join yields one row per run, so a product that has no runs counts 0.
                 var result = await db.Queryable<TestProduct>()
-                    .LeftJoin<TestData>((tp, td) => tp.Id == td.ProductId)
+                    .InnerJoin<TestData>((tp, td) => tp.Id == td.ProductId)
                     .Where(tp => tp.SerialNumber == serialNumber)
                     .Select((tp, td) => td.Id)
                     .CountAsync(); // 查询总数
@@ -94,10 +92,10 @@ namespace SyneZo.DB.Services
                 // 启动事务
                 db.Ado.BeginTran();
 
-                // An early return here leaves the transaction open without committing or rolling
-                // back. The client is then disposed.
+                // Each early return rolls the transaction back first.
                 if (string.IsNullOrEmpty(serialNumber))
                 {
+                    db.Ado.RollbackTran();
                     return new DbResponse(DbResponseCode.InvalidParameter, new Exception("条码不允许为空"));
                 }
 
@@ -106,6 +104,7 @@ namespace SyneZo.DB.Services
                                    .FirstAsync(it => it.SerialNumber == serialNumber);
                 if (product == null)
                 {
+                    db.Ado.RollbackTran();
                     return new DbResponse(DbResponseCode.QueryFailed, new Exception("未找到对应的产品"));
                 }
 
@@ -171,11 +170,15 @@ namespace SyneZo.DB.Services
                 UnlockGuid = unlockGuid,
                 UnlockTime = DateTime.Now
             };
-            // The unlock record is written outside the transaction of the overload it calls. If
-            // that call then fails, the key stays consumed.
-            await db.Insertable(unlockRecord).ExecuteCommandAsync();
+            // The unlock record is written only after the overload it calls has succeeded, so a
+            // failed call leaves the key unused.
+            var response = await SetProductTestDataInvalid(serialNumber);
+            if (response.IsSuccess)
+            {
+                await db.Insertable(unlockRecord).ExecuteCommandAsync();
+            }
 
-            return await SetProductTestDataInvalid(serialNumber);
+            return response;
         }
 
         /// <summary>
@@ -306,10 +309,11 @@ namespace SyneZo.DB.Services
             {
                 // 启动事务
                 db.Ado.BeginTran();
-                // This validation runs after the transaction has started, and returning here
-                // leaves the transaction without commit or rollback.
+                // This validation runs after the transaction has started, so returning here rolls
+                // it back first.
                 if (testProductWithData?.Product == null || testProductWithData.TestDatas == null)
                 {
+                    db.Ado.RollbackTran();
                     return new DbResponse(DbResponseCode.InvalidParameter, new Exception("测试数据不完整"));
                 }
 

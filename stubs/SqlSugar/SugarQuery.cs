@@ -19,8 +19,8 @@ internal sealed class QueryState(SqlSugarClient client, string from)
     public string Body => From + SqlContext.WhereClause(Conditions)
         + (Orders.Count == 0 ? "" : " ORDER BY " + string.Join(", ", Orders));
 
-    public Task<int> CountAsync(string column) =>
-        Client.Connection.ExecuteScalarAsync<int>($"SELECT COUNT({column}) FROM {From}{SqlContext.WhereClause(Conditions)}",
+    public Task<int> CountAsync() =>
+        Client.Connection.ExecuteScalarAsync<int>($"SELECT COUNT(*) FROM {From}{SqlContext.WhereClause(Conditions)}",
             Sql.Parameters, Client.Transaction);
 }
 
@@ -43,12 +43,9 @@ public class SugarQuery<T>
         return this;
     }
 
-    public SugarJoinQuery<T, T2> LeftJoin<T2>(Expression<Func<T, T2, bool>> on)
-    {
-        var table = EntityMap.Quote(EntityMap.Of(typeof(T2)).Table);
-        _state.From += $" LEFT JOIN {table} ON {_state.Sql.Translate(on.Body)}";
-        return new SugarJoinQuery<T, T2>(_state);
-    }
+    public SugarJoinQuery<T, T2> LeftJoin<T2>(Expression<Func<T, T2, bool>> on) => Join("LEFT JOIN", on);
+
+    public SugarJoinQuery<T, T2> InnerJoin<T2>(Expression<Func<T, T2, bool>> on) => Join("INNER JOIN", on);
 
     public async Task<T> FirstAsync() => (await ListAsync(" LIMIT 1")).FirstOrDefault()!;
 
@@ -56,7 +53,7 @@ public class SugarQuery<T>
 
     public Task<List<T>> ToListAsync() => ListAsync("");
 
-    public Task<int> CountAsync() => _state.CountAsync("*");
+    public Task<int> CountAsync() => _state.CountAsync();
 
     public async Task<List<T>> ToPageListAsync(int pageIndex, int pageSize, RefAsync<int> totalNumber)
     {
@@ -69,9 +66,16 @@ public class SugarQuery<T>
     private async Task<List<T>> ListAsync(string tail) =>
         (await _state.Client.Connection.QueryAsync<T>($"SELECT {_map.SelectList} FROM {_state.Body}{tail}",
             _state.Sql.Parameters, _state.Client.Transaction)).ToList();
+
+    private SugarJoinQuery<T, T2> Join<T2>(string kind, Expression<Func<T, T2, bool>> on)
+    {
+        var table = EntityMap.Quote(EntityMap.Of(typeof(T2)).Table);
+        _state.From += $" {kind} {table} ON {_state.Sql.Translate(on.Body)}";
+        return new SugarJoinQuery<T, T2>(_state);
+    }
 }
 
-/// <summary>两表左连接查询</summary>
+/// <summary>两表连接查询</summary>
 public class SugarJoinQuery<T, T2>
 {
     private readonly QueryState _state;
@@ -82,8 +86,7 @@ public class SugarJoinQuery<T, T2>
 
     public SugarJoinQuery<T, T2> Where(Expression<Func<T, T2, bool>> predicate) => AddCondition(predicate);
 
-    public SugarSelectQuery<TResult> Select<TResult>(Expression<Func<T, T2, TResult>> column) =>
-        new(_state, _state.Sql.Translate(column.Body));
+    public SugarSelectQuery<TResult> Select<TResult>(Expression<Func<T, T2, TResult>> column) => new(_state);
 
     private SugarJoinQuery<T, T2> AddCondition(LambdaExpression predicate)
     {
@@ -92,19 +95,14 @@ public class SugarJoinQuery<T, T2>
     }
 }
 
-/// <summary>选出一列的查询；计数时与 SQL 的 COUNT(列) 相同，不计空值</summary>
+/// <summary>选出一列的查询；计数时数查询所得的行，左连接未配上的空行也算一行</summary>
 public class SugarSelectQuery<TResult>
 {
     private readonly QueryState _state;
-    private readonly string _column;
 
-    internal SugarSelectQuery(QueryState state, string column)
-    {
-        _state = state;
-        _column = column;
-    }
+    internal SugarSelectQuery(QueryState state) => _state = state;
 
-    public Task<int> CountAsync() => _state.CountAsync(_column);
+    public Task<int> CountAsync() => _state.CountAsync();
 }
 
 /// <summary>插入：不写自增列，值为 null 的属性不写（使用列默认值）</summary>

@@ -56,6 +56,21 @@ public class InitializeDBTests : ServiceTestBase
     }
 
     [Fact]
+    public async Task BareFileName_IsCreatedInTheWorkingFolder()
+    {
+        var fileName = $"synezo-{Guid.NewGuid():N}.db";
+        try
+        {
+            Assert.True((await Service.InitializeDB(new SQLiteDBService(fileName))).IsSuccess);
+            Assert.True(File.Exists(fileName));
+        }
+        finally
+        {
+            File.Delete(fileName);
+        }
+    }
+
+    [Fact]
     public async Task PathThatCannotBeADatabase_GivesDBConnectionError()
     {
         Directory.CreateDirectory(Folder);
