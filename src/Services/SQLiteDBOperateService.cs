@@ -20,7 +20,7 @@ namespace SyneZo.DB.Services
         /// <summary>
         /// 数据库服务
         /// </summary>
-        private readonly IDBService<SQLiteConnection> _dBService = new SQLiteDBService();
+        private readonly IDBService<SQLiteConnection> _dbService = new SQLiteDBService();
 
         /// <summary>
         /// 初始化数据库
@@ -31,7 +31,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse> InitializeDB(string databaseFolder, string databaseName, string scriptPath)
         {
-            var response = await _dBService.InitializeDB(databaseFolder, databaseName, scriptPath);
+            var response = await _dbService.InitializeDB(databaseFolder, databaseName, scriptPath);
             return response;
         }
 
@@ -42,7 +42,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse<int>> GetProductTestCount(string serialNumber)
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             try
             {
                 const string sql = @"SELECT 
@@ -79,7 +79,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse<QueryDataList<TestProduct>>> QueryProductionDataList(TestProductQuery queryModel)
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             try
             {
                 if (queryModel.PageSize < 1 || queryModel.PageIndex < 1)
@@ -141,7 +141,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse<TestProductWithData>> QueryProductionData(string serialNumber)
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             try
             {
                 // 1. 查询产品信息
@@ -239,7 +239,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse> AddTestData(TestProductWithData testProductWithData, int testUpperLimit = -1)
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             using var transaction = conn.BeginTransaction();
 
             try
@@ -292,7 +292,7 @@ namespace SyneZo.DB.Services
                 }
 
                 // 3. 批量插入测试数据
-                foreach (var testDatas in testProductWithData.TestDatas)
+                foreach (var testDataWithDetails in testProductWithData.TestDatas)
                 {
                     const string dataSql = @"INSERT INTO test_data 
                                 (guid_id, product_id, start_time, test_time, test_result, station_number)
@@ -303,14 +303,14 @@ namespace SyneZo.DB.Services
                     {
                         GuidId = Guid.NewGuid().ToString(),
                         ProductId = productId,
-                        testDatas.MainData.StartTime,
-                        testDatas.MainData.TestTime,
-                        testDatas.MainData.TestResult,
-                        testDatas.MainData.StationNumber,
+                        testDataWithDetails.MainData.StartTime,
+                        testDataWithDetails.MainData.TestTime,
+                        testDataWithDetails.MainData.TestResult,
+                        testDataWithDetails.MainData.StationNumber,
                     }, transaction);
 
                     // 4. 插入测试数据详情
-                    var details = testDatas.Details.Select(d => new
+                    var details = testDataWithDetails.Details.Select(d => new
                     {
                         TestDataId = testDataId,
                         d.TestNumber,
@@ -366,7 +366,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse<List<UploadQueue>>> GetUploadQueue()
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             try
             {
                 // Every queued row is returned at once, with no paging and no ordering.
@@ -385,7 +385,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse> AddUploadResult(UploadQueue uploadQueue)
         {
-            using var conn = await _dBService.GetConnection();
+            using var conn = await _dbService.GetConnection();
             using var transaction = conn.BeginTransaction();
             try
             {

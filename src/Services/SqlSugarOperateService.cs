@@ -22,9 +22,9 @@ namespace SyneZo.DB.Services
         /// <summary>
         /// 初始化数据库
         /// </summary>
-        public async Task<DbResponse> InitializeDB(IDBService _dBService)
+        public async Task<DbResponse> InitializeDB(IDBService dbService)
         {
-            var dbInitResponse = await _dBService.InitializeDB();
+            var dbInitResponse = await dbService.InitializeDB();
             if (dbInitResponse.IsSuccess)
             {
                 _config = dbInitResponse.ResponseData;
@@ -351,24 +351,24 @@ namespace SyneZo.DB.Services
                     }
                 }
 
-                foreach (var testDatas in testProductWithData.TestDatas)
+                foreach (var testDataWithDetails in testProductWithData.TestDatas)
                 {
                     // 插入主表数据
-                    var testDataLocal = testDatas.MainData;
-                    testDataLocal.ProductId = productId;
+                    var mainData = testDataWithDetails.MainData;
+                    mainData.ProductId = productId;
                     // Any GuidId the caller set is always overwritten.
-                    testDataLocal.GuidId = Guid.NewGuid().ToString();   // 生成唯一标识
-                    var testDataId = await db.Insertable(testDataLocal).ExecuteReturnIdentityAsync();
+                    mainData.GuidId = Guid.NewGuid().ToString();   // 生成唯一标识
+                    var testDataId = await db.Insertable(mainData).ExecuteReturnIdentityAsync();
 
                     // 插入明细表数据（测试项目详情）
-                    foreach (var detail in testDatas.Details)
+                    foreach (var detail in testDataWithDetails.Details)
                     {
                         detail.TestDataId = testDataId;
                     }
 
                     // Details get their TestDataId from the identity returned just above, so they
                     // must be inserted after their parent run.
-                    await db.Insertable(testDatas.Details).ExecuteCommandAsync();
+                    await db.Insertable(testDataWithDetails.Details).ExecuteCommandAsync();
 
                     // 已更新到远程服务器的，无需再进入上传队列，直接插入到UploadResult表
                     if (!isUploaded)
