@@ -31,8 +31,7 @@ namespace SyneZo.DB.Services
         /// <returns></returns>
         public async Task<DbResponse> InitializeDB(string databaseFolder, string databaseName, string scriptPath)
         {
-            var response = await _dbService.InitializeDB(databaseFolder, databaseName, scriptPath);
-            return response;
+            return await _dbService.InitializeDB(databaseFolder, databaseName, scriptPath);
         }
 
         /// <summary>

@@ -234,11 +234,10 @@ namespace SyneZo.DB.Services
                 }
 
                 // 2. 查询主数据
-                var mainDataSql = db.Queryable<TestData>()
+                var mainDatas = await db.Queryable<TestData>()
                     .Where(it => it.ProductId == product.Id)
-                    .OrderBy(it => it.StartTime, OrderByType.Desc);
-
-                var mainDatas = await mainDataSql.ToListAsync();
+                    .OrderBy(it => it.StartTime, OrderByType.Desc)
+                    .ToListAsync();
 
                 if (!mainDatas.Any())
                 {
